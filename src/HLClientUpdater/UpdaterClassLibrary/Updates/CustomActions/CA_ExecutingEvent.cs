@@ -1,0 +1,8 @@
+namespace HLClientUpdater.UpdaterClassLibrary.Updates.CustomActions
+{
+    public enum CA_ExecutingEvent
+    {
+        PostUpdate,
+        PostCheck
+    }
+}

@@ -1,0 +1,9 @@
+namespace UpdatesClassLibrary.Compression
+{
+    public enum CompressionType : byte
+    {
+        None,
+        LzmaC,
+        LzmaCS
+    }
+}
