@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using UpdaterClassLibrary.Updates;
 using UpdaterClassLibrary.Helpers;
 using UpdaterClassLibrary.Extensions;
-using UpdaterClassLibrary.Collections;
 using HLClientUpdater.Translation;
-using HLClientUpdater.Various;
 
 namespace HLClientUpdater
 {

@@ -45,7 +45,7 @@ namespace HLClientUpdater.HardCode
                     continue;
                 }
 
-                if (!type.Namespace.StartsWith("HLClientUpdater.HardCode."))
+                if (!(type.Namespace ?? "").StartsWith("HLClientUpdater.HardCode."))
                 {
                     continue;
                 }

@@ -85,6 +85,7 @@ namespace HLClientUpdater.Http
 
             MemoryStream result = new MemoryStream();
             StreamHelper.CopyStream(respStream, result);
+            result.Position = 0;
 
             respStream.Close();
             response.Close();

@@ -66,7 +66,7 @@ namespace HLClientUpdater.Translation
             Assembly assembly = Assembly.GetExecutingAssembly();
             foreach (Type type in assembly.GetTypes())
             {
-                if (!type.Namespace.StartsWith("HLClientUpdater.Localization."))
+                if (!(type.Namespace ?? "").StartsWith("HLClientUpdater.Localization."))
                 {
                     continue;
                 }

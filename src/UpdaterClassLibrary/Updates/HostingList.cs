@@ -26,11 +26,11 @@ namespace UpdaterClassLibrary.Updates
 
       static new public HostingList Load(Stream stream)
       {
-        return (HostingList)XmlSerializeable.Load(stream, typeof(HostingList), new System.Type[1] { typeof(Ad_UpdatingBanner) });
+        return (HostingList)XmlSerializeable.Load(stream, typeof(HostingList), new System.Type[] { typeof(Ad_UpdatingBanner), typeof(Ad_SponsoredFavorite), typeof(Ad_ContentProvBanner) });
       }
       static new public HostingList Load(string fileName)
       {
-        return (HostingList)XmlSerializeable.Load(fileName, typeof(HostingList));
+        return (HostingList)XmlSerializeable.Load(fileName, typeof(HostingList), new System.Type[] { typeof(Ad_UpdatingBanner), typeof(Ad_SponsoredFavorite), typeof(Ad_ContentProvBanner) });
       }
       public override void PostLoad()
       {

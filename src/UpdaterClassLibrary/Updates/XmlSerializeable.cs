@@ -70,7 +70,7 @@ namespace UpdaterClassLibrary.Updates
 
         public void Save(Stream stream)
         {
-            Save(stream, CompressionType.NoCompression);
+            Save(stream, CompressionType.None);
         }
         /// <summary>
         /// Serializes to memory first, then writes through the compressor. The target stream is
@@ -90,11 +90,11 @@ namespace UpdaterClassLibrary.Updates
         }
         public void Save(string fileName, Type[] ExtraTypes)
         {
-            Save(fileName, CompressionType.NoCompression, ExtraTypes);
+            Save(fileName, CompressionType.None, ExtraTypes);
         }
         public void Save(string fileName)
         {
-            Save(fileName, CompressionType.NoCompression, new Type[]{});
+            Save(fileName, CompressionType.None, new Type[]{});
         }
         public void Save(string fileName, Compression.CompressionType compressionType, Type[] ExtraTypes)
         {

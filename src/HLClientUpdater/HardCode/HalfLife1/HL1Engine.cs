@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using UpdaterClassLibrary.HalfLife.Servers;
 
 namespace HLClientUpdater.HardCode.HalfLife1
 {

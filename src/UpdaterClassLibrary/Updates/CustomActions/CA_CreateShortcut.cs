@@ -31,7 +31,7 @@ namespace UpdaterClassLibrary.Updates.CustomActions
 
         public override void Execute(UpdateStatus updStat, CA_ExecutingEvent evt)
         {
-            if (evt != CA_ExecutingEvent.AfterUpdate)
+            if (evt != CA_ExecutingEvent.PostUpdate)
                 return;
 
             string ShortcutFileName = ShortcutName;

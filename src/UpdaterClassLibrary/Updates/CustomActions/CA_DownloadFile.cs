@@ -19,7 +19,7 @@ namespace UpdaterClassLibrary.Updates.CustomActions
         public string LocalPath;
         public override void Execute(UpdateStatus updStat, CA_ExecutingEvent evt)
         {
-            if (evt != CA_ExecutingEvent.AfterUpdate)
+            if (evt != CA_ExecutingEvent.PostUpdate)
                 return;
 
             // EscapeUriString percent-encodes characters such as spaces but leaves reserved ones

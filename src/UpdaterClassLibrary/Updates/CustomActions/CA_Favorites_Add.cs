@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using HLClientUpdater;
-using UpdaterClassLibrary.HalfLife.Servers;
 
 namespace UpdaterClassLibrary.Updates.CustomActions
 {
@@ -17,7 +16,7 @@ namespace UpdaterClassLibrary.Updates.CustomActions
 
     public override void Execute(UpdateStatus updStat, CA_ExecutingEvent evt)
     {
-      if (evt != CA_ExecutingEvent.PostInstallation) return;
+      if (evt != CA_ExecutingEvent.PostUpdate) return;
       updStat.InitSBServers();
 
       updStat.SBServers.AddServerToGroup("favorites", ServerName, ServerAddress, ServerGameDir, 0, AppId);
