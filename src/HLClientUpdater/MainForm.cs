@@ -571,6 +571,7 @@ namespace HLClientUpdater
         {
             var task = new UpdateTask { updStatus = updStatus };
             var bgw = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
+            bool success = false;
             using (var form = new AdProgressForm())
             {
                 form.Init(LCore.GetString("UPD: HEADER"), 0, 0);
@@ -582,14 +583,15 @@ namespace HLClientUpdater
                     if (e.Error != null)
                         task.ErrReport = new ErrorReport("{0}", e.Error.Message);
                     form.ErrReport = task.ErrReport;
-                    form.CloseDialog((e.Error == null) && (bool)e.Result);
+                    success = (e.Error == null) && (bool)e.Result;
+                    form.CloseDialog(success);
                 };
                 form.Shown += delegate { bgw.RunWorkerAsync(); };
                 form.ShowDialog(this);
 
                 if (form.ErrReport != null)
                     MessageBox.Show(form.ErrReport.ErrorMessage, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
-                else if (form.DialogResult == DialogResult.OK)
+                else if (success)
                 {
                     if (!Program.InSilentMode)
                         MessageBox.Show(LCore.GetString("UPD: SUCCESS"), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -97,6 +97,7 @@ namespace HLClientUpdater.Multithreading
 			var errors = new LinkedList<String>();
 			var waiting = new Queue<ArchiveDownloader>();
 			var active = new List<ArchiveDownloader>();
+			var finished = new List<ArchiveDownloader>();
 			int ident = 0;
 
 			foreach (Package pkg in updStatus.PackagesForDownload)
@@ -138,6 +139,7 @@ namespace HLClientUpdater.Multithreading
 				foreach (ArchiveDownloader dl in active.FindAll(x => x.Completed))
 				{
 					active.Remove(dl);
+					finished.Add(dl);
 					downloaded += dl._archive.End - dl._archive.Start + 1;
 				}
 
@@ -145,7 +147,7 @@ namespace HLClientUpdater.Multithreading
 				foreach (ArchiveDownloader dl in active)
 					pos += (ulong)dl.GetDownloadingPos();
 				Report(text, pos, updStatus.BytesToDownload);
-				ShowBanner(active);
+				ShowBanner(finished.Concat(active));
 
 				if (!_extracting.Active)
 				{
@@ -180,11 +182,12 @@ namespace HLClientUpdater.Multithreading
 
 		/// <summary>
 		/// While a hosting serves, the banner shows its ad; a banner is logged once per hosting.
+		/// The hosting is the one that served the latest part, the running downloads' first.
 		/// </summary>
-		private void ShowBanner(List<ArchiveDownloader> active)
+		private void ShowBanner(IEnumerable<ArchiveDownloader> downloaders)
 		{
 			Hosting serving = null;
-			foreach (ArchiveDownloader dl in active)
+			foreach (ArchiveDownloader dl in downloaders)
 			{
 				HostingQualityReport report = dl.Reports.ToArray().LastOrDefault(r => r.Speed >= 0);
 				if (report != null)

@@ -78,14 +78,14 @@ namespace UpdaterClassLibrary.Updates.CustomActions
         }
 
         /// <summary>
-        /// Same check as in CA_DownloadFile: the trailing backslash stops C:\Game2 from passing as
+        /// Same check as in CA_DownloadFile: the trailing separator stops C:\Game2 from passing as
         /// inside C:\Game.
         /// </summary>
         private static bool IsInsideFolder(string baseDir, string path)
         {
             string root = Path.GetFullPath(baseDir + "\\");
-            if (!root.EndsWith("\\"))
-                root += "\\";
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root += Path.DirectorySeparatorChar;
             return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
     }

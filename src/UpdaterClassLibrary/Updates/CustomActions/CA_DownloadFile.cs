@@ -65,14 +65,14 @@ namespace UpdaterClassLibrary.Updates.CustomActions
         }
 
         /// <summary>
-        /// The trailing backslash keeps a sibling such as C:\Game2 from passing as inside C:\Game;
+        /// The trailing separator keeps a sibling such as C:\Game2 from passing as inside C:\Game;
         /// case is ignored as on Windows paths.
         /// </summary>
         private static bool IsInsideFolder(string baseDir, string path)
         {
             string root = Path.GetFullPath(baseDir + "\\");
-            if (!root.EndsWith("\\"))
-                root += "\\";
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root += Path.DirectorySeparatorChar;
             return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
     }
