@@ -38,6 +38,29 @@ namespace HLClientUpdater.Tests
         }
 
         /// <summary>
+        /// A game folder as a user has it: some files right, some changed, a customization file
+        /// changed, some missing, and a file the update deletes.
+        /// </summary>
+        public static string MakeGame()
+        {
+            string dir = NewGameDir();
+            Put(dir, "hl.exe", UpdateServer.SampleData.Content("hl.exe"));
+            Put(dir, @"update\version.txt", UpdateServer.SampleData.Content(@"update\version.txt"));
+            Put(dir, @"valve\gfx.wad", new byte[] { 1, 2, 3 });
+            Put(dir, @"valve\models\player.mdl", new byte[] { 4, 5 });
+            Put(dir, @"valve\old.dll", new byte[] { 6 });
+            Put(dir, @"valve\maps\crossfire.bsp", UpdateServer.SampleData.Content(@"valve\maps\crossfire.bsp"));
+            return dir;
+        }
+
+        public static void Put(string dir, string path, byte[] data)
+        {
+            string full = Path.Combine(dir, path.Replace('\\', '/'));
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
+            File.WriteAllBytes(full, data);
+        }
+
+        /// <summary>
         /// Runs an AsyncTask to its end, as the progress form does.
         /// </summary>
         public static void Run(Multithreading.AsyncTask task, Func<bool> start)

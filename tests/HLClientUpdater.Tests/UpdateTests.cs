@@ -1,9 +1,11 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using HLClientUpdater.Multithreading;
 using UpdaterClassLibrary.Helpers;
+using UpdaterClassLibrary.Updates;
 using Xunit;
 
 namespace HLClientUpdater.Tests
@@ -18,24 +20,137 @@ namespace HLClientUpdater.Tests
             _fx = fx;
         }
 
-        [Fact]
-        public void UpdateWritesDeletesAndRunsPostUpdateActions()
+        /// <summary>
+        /// Runs the update stage on its BackgroundWorker, as the window does; cancel asks it to
+        /// stop at once.
+        /// </summary>
+        static bool RunUpdate(UpdateTask task, bool cancel = false)
         {
-            string game = ServerFixture.NewGameDir();
-            var status = Stages.Prepare(game, false, false, "hl1_engine", "hl1_multiplayer");
-            var task = new UpdateTask { updStatus = status };
             var bgw = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
             bgw.DoWork += task.DoWork;
-            object result = null;
+            bool result = false;
             Exception error = null;
             var done = new ManualResetEvent(false);
-            bgw.RunWorkerCompleted += (s, e) => { error = e.Error; if (e.Error == null) result = e.Result; done.Set(); };
+            bgw.RunWorkerCompleted += (s, e) => { error = e.Error; if (e.Error == null) result = (bool)e.Result; done.Set(); };
             bgw.RunWorkerAsync();
+            if (cancel)
+                bgw.CancelAsync();
             Assert.True(done.WaitOne(60000));
             Assert.Null(error);
+            return result;
+        }
+
+        static string Md5(string game, string path)
+        {
+            return FileHelper.GetMD5Hash(Path.Combine(game, path.Replace('\\', '/')));
+        }
+
+        [Fact]
+        public void UpdateWritesDeletesBacksUpAndRunsPostUpdateActions()
+        {
+            string game = ServerFixture.MakeGame();
+            var status = Stages.Prepare(game, true, false, "hl1_engine", "hl1_multiplayer", "cstrike_16");
+            var task = new UpdateTask { updStatus = status };
+
+            Assert.True(RunUpdate(task));
             Assert.Null(task.ErrReport);
-            Assert.Equal(true, result);
-            Assert.True(File.Exists(Path.Combine(game, "valve", "motd.txt")));
+
+            foreach (var f in status.FilesForUpdate.Values.Where(f => f.Action == UpdateFileAction.Update && f.Type == UpdateFileType.Regular))
+                Assert.Equal(f.MD5, Md5(game, f.Path));
+            Assert.Equal(UpdateServer.SampleData.BigFileSize, new FileInfo(Path.Combine(game, "cstrike", "pak0.pak")).Length);
+            Assert.False(File.Exists(Path.Combine(game, "valve", "old.dll")));
+            Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(Path.Combine(game, "valve", "models", "player.mdl")));
+
+            string backup = Directory.GetDirectories(Path.Combine(game, "backup")).Single();
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(backup, "valve", "gfx.wad")));
+            Assert.Equal(new byte[] { 6 }, File.ReadAllBytes(Path.Combine(backup, "valve", "old.dll")));
+
+            // HardcodeManager.PostUpdate, the packs' actions, then the ads of mirror_local.
+            Assert.True(File.Exists(Path.Combine(game, "Half-Life.lnk")));
+            Assert.True(File.Exists(Path.Combine(game, "Counter-Strike 1.6.lnk")));
+            Assert.True(File.Exists(Path.Combine(game, "Half-Life Multiplayer.lnk")));
+            Assert.Equal("Welcome to the sample server.\n", File.ReadAllText(Path.Combine(game, "valve", "motd.txt")));
+            string favorites = File.ReadAllText(Path.Combine(game, "config", "rev_Serverbrowser.vdf"));
+            Assert.Contains("\"Sample Server\"", favorites);
+            Assert.Contains("\"Sponsored Server\"", favorites);
+            Assert.Contains("ContentProviderBanner=" + status.HeadServerURL + "files/banner.png",
+                            File.ReadAllText(Path.Combine(game, "update", "settings.ini")));
+
+            var again = Stages.Prepare(game, false, false, "hl1_engine", "hl1_multiplayer", "cstrike_16");
+            Assert.Equal(0u, again.NFilesToUpdate);
+        }
+
+        [Fact]
+        public void DownloadMovesToTheOtherHostingAndFailsWhenNoneServes()
+        {
+            foreach (var broken in new[] { _fx.Server.DownMirrors, _fx.Server.BadLengthMirrors })
+            {
+                string game = ServerFixture.MakeGame();
+                var status = Stages.Prepare(game, false, false, "hl1_engine", "hl1_multiplayer");
+                broken.Add("mirror1");
+                try
+                {
+                    Assert.True(RunUpdate(new UpdateTask { updStatus = status }));
+                }
+                finally
+                {
+                    broken.Clear();
+                }
+                Assert.Equal(Md5(game, @"valve\game.ico"), status.FilesForUpdate[@"valve\game.ico"].MD5);
+                // Only mirror_random served, and it carries no ads.
+                Assert.Null(status.UsedHostings.GetHostingByName("mirror_local"));
+                Assert.False(File.Exists(Path.Combine(game, "update", "settings.ini")));
+            }
+
+            string game2 = ServerFixture.MakeGame();
+            var status2 = Stages.Prepare(game2, false, false, "hl1_engine");
+            var task = new UpdateTask { updStatus = status2 };
+            _fx.Server.DownMirrors.Add("mirror1");
+            _fx.Server.DownMirrors.Add("mirror2");
+            try
+            {
+                Assert.False(RunUpdate(task));
+            }
+            finally
+            {
+                _fx.Server.DownMirrors.Clear();
+            }
+            Assert.StartsWith("Unable to download archive", task.ErrReport.ErrorMessage);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(game2, "valve", "gfx.wad")));
+        }
+
+        [Fact]
+        public void StopEndsTheUpdateWithoutFinishingIt()
+        {
+            string game = ServerFixture.MakeGame();
+            var status = Stages.Prepare(game, false, false, "hl1_engine", "hl1_multiplayer");
+            var task = new UpdateTask { updStatus = status };
+
+            Assert.False(RunUpdate(task, cancel: true));
+            Assert.Null(task.ErrReport);
+            Assert.True(File.Exists(Path.Combine(game, "valve", "old.dll")));
+            Assert.False(File.Exists(Path.Combine(game, "valve", "motd.txt")));
+        }
+
+        [Fact]
+        public void UnpackingWritesOnlyTheFilesThatNeedUpdatingFromTheirPlace()
+        {
+            string game = ServerFixture.NewGameDir();
+            byte[] a = { 10, 11, 12 }, b = { 20, 21 };
+            var fa = new UpdateFileInfo { Path = @"x\a.bin", Start = 0, Size = 3, MD5 = FileHelper.GetMD5Hash(new MemoryStream(a)), NeedUpdating = true };
+            var fb = new UpdateFileInfo { Path = @"x\b.bin", Start = 3, Size = 2, MD5 = FileHelper.GetMD5Hash(new MemoryStream(b)), NeedUpdating = false };
+            var arc = new Archive { DownloadedData = new byte[] { 0, 10, 11, 12, 20, 21 } };
+            arc.Files.Add(fa);
+            arc.Files.Add(fb);
+            var status = new UpdateStatus { GamePath = game };
+            status.FilesForUpdate[fa.Path] = fa;
+            status.FilesForUpdate[fb.Path] = fb;
+
+            new UpdateTask { updStatus = status }.Extract(arc);
+
+            Assert.Equal(a, File.ReadAllBytes(Path.Combine(game, "x", "a.bin")));
+            Assert.False(File.Exists(Path.Combine(game, "x", "b.bin")));
+            Assert.Null(arc.DownloadedData);
         }
     }
 }
