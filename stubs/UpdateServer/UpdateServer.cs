@@ -2,7 +2,7 @@
 // 127.0.0.1 serving a data folder, with byte ranges, and answering geoip/geoip.php with the
 // request's address and a country from a setting. The mirrors' data lies under mirror/ and is
 // served as mirror1/... and mirror2/..., one per sample hosting; --down and --badlength make a
-// mirror refuse or send a wrong length.
+// mirror refuse or send a wrong length, and --delay makes the mirrors answer late.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +20,7 @@ namespace UpdateServer
         public string Country = "RU";
         public HashSet<string> DownMirrors = new HashSet<string>();
         public HashSet<string> BadLengthMirrors = new HashSet<string>();
+        public int MirrorDelay;
 
         private HttpListener _listener;
 
@@ -72,6 +73,7 @@ namespace UpdateServer
                         resp.Abort();
                         return;
                     }
+                    Thread.Sleep(MirrorDelay);
                 }
 
                 string file = Path.GetFullPath(Path.Combine(DataDir, path));
@@ -132,6 +134,7 @@ namespace UpdateServer
                     case "--country": server.Country = args[i + 1]; break;
                     case "--down": server.DownMirrors.Add(args[i + 1]); break;
                     case "--badlength": server.BadLengthMirrors.Add(args[i + 1]); break;
+                    case "--delay": server.MirrorDelay = int.Parse(args[i + 1]); break;
                     case "--updater": sample.NewerUpdater = args[i + 1] == "newer"; break;
                 }
             }
