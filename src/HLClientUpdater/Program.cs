@@ -134,6 +134,7 @@ namespace HLClientUpdater
       }
 
       ParseWaitFor();
+      ParsePostUpdate();
       if (!ParseUpdating())
       {
         HardCode.HardcodeManager.Init();

@@ -33,6 +33,7 @@ namespace HLClientUpdater.Tests
                 Assert.True(task.SuccessComplete);
                 Assert.True(task.SelfUpdateNeeded);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(_fx.DataDir, "updater", "HLClientUpdater.exe")), File.ReadAllBytes(task.UpdateFileName));
+                File.Delete(task.UpdateFileName);
 
                 File.WriteAllText(md5File, CustomPacksHelper.CalcSelfMD5());
                 task = new SampleTask();
