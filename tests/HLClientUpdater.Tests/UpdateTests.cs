@@ -49,6 +49,8 @@ namespace HLClientUpdater.Tests
         public void UpdateWritesDeletesBacksUpAndRunsPostUpdateActions()
         {
             string game = ServerFixture.MakeGame();
+            ServerFixture.Put(game, @"config\serverbrowser.vdf", System.Text.Encoding.ASCII.GetBytes(
+                "\"filters\"\n{\n\t\"favorites\"\n\t{\n\t\t\"0\"\n\t\t{\n\t\t\t\"name\"\t\"Old Server\"\n\t\t}\n\t}\n}\n"));
             var status = Stages.Prepare(game, true, false, "hl1_engine", "hl1_multiplayer", "cstrike_16");
             var task = new UpdateTask { updStatus = status };
 
@@ -73,6 +75,9 @@ namespace HLClientUpdater.Tests
             string favorites = File.ReadAllText(Path.Combine(game, "config", "rev_Serverbrowser.vdf"));
             Assert.Contains("\"Sample Server\"", favorites);
             Assert.Contains("\"Sponsored Server\"", favorites);
+            // HL1Engine moved the old favorites before the actions added to them.
+            Assert.Contains("\"Old Server\"", favorites);
+            Assert.False(File.Exists(Path.Combine(game, "config", "serverbrowser.vdf")));
             Assert.Contains("ContentProviderBanner=" + status.HeadServerURL + "files/banner.png",
                             File.ReadAllText(Path.Combine(game, "update", "settings.ini")));
 
@@ -130,6 +135,29 @@ namespace HLClientUpdater.Tests
             Assert.Null(task.ErrReport);
             Assert.True(File.Exists(Path.Combine(game, "valve", "old.dll")));
             Assert.False(File.Exists(Path.Combine(game, "valve", "motd.txt")));
+        }
+
+        [Fact]
+        public void UpdateWritesNothingUntilTheGameHasExited()
+        {
+            string game = ServerFixture.MakeGame();
+            var status = Stages.Prepare(game, false, false, "hl1_engine");
+            Program.GameProc = System.Diagnostics.Process.Start("sleep", "3");
+            try
+            {
+                var task = new UpdateTask { updStatus = status };
+                var updated = new Thread(() => RunUpdate(task));
+                updated.Start();
+                Thread.Sleep(1500);
+                Assert.True(File.Exists(Path.Combine(game, "valve", "old.dll")));
+                Assert.True(updated.Join(60000));
+                Assert.True(Program.GameProc.HasExited);
+                Assert.False(File.Exists(Path.Combine(game, "valve", "old.dll")));
+            }
+            finally
+            {
+                Program.GameProc = null;
+            }
         }
 
         [Fact]
