@@ -170,6 +170,36 @@ namespace HLClientUpdater.Tests
         }
 
         [Fact]
+        public void ShortcutIsWrittenInTheShellLinkLayout()
+        {
+            string file = Path.Combine(ServerFixture.NewGameDir(), "Game.lnk");
+            new Shortcut { Path = @"C:\Game\hl.exe", Arguments = "-game cstrike", IconLocation = @"C:\Game\game.ico", IconID = 2, WorkingDirectory = @"C:\Game" }.Save(file);
+
+            var br = new BinaryReader(File.OpenRead(file));
+            Assert.Equal(0x4C, br.ReadInt32());
+            Assert.Equal(new Guid("00021401-0000-0000-C000-000000000046"), new Guid(br.ReadBytes(16)));
+            Assert.Equal(0x02u | 0x10 | 0x20 | 0x40 | 0x80, br.ReadUInt32());
+            br.BaseStream.Position = 56;
+            Assert.Equal(2, br.ReadInt32());
+
+            br.BaseStream.Position = 76;
+            int linkInfoSize = br.ReadInt32();
+            br.BaseStream.Position = 76 + 16;
+            br.BaseStream.Position = 76 + br.ReadInt32();
+            var basePath = new StringBuilder();
+            for (char c; (c = (char)br.ReadByte()) != 0; )
+                basePath.Append(c);
+            Assert.Equal(@"C:\Game\hl.exe", basePath.ToString());
+
+            br.BaseStream.Position = 76 + linkInfoSize;
+            foreach (string expected in new[] { @"C:\Game", "-game cstrike", @"C:\Game\game.ico" })
+                Assert.Equal(expected, Encoding.Unicode.GetString(br.ReadBytes(br.ReadUInt16() * 2)));
+            Assert.Equal(0, br.ReadInt32());
+            Assert.Equal(br.BaseStream.Length, br.BaseStream.Position);
+            br.Close();
+        }
+
+        [Fact]
         public void CmdLineParserReadsValuesAndStripsQuotes()
         {
             string[] saved = CmdLineParser.Parameters;
