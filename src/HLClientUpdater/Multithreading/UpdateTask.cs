@@ -143,10 +143,11 @@ namespace HLClientUpdater.Multithreading
 					downloaded += dl._archive.End - dl._archive.Start + 1;
 				}
 
-				ulong pos = downloaded;
+				// Downloaded bytes, then unpacked ones.
+				ulong pos = downloaded + _extracting.BytesExtracted + _extracting.CurBytesProcessed;
 				foreach (ArchiveDownloader dl in active)
 					pos += (ulong)dl.GetDownloadingPos();
-				Report(text, pos, updStatus.BytesToDownload);
+				Report(text, pos, updStatus.BytesToDownload + updStatus.ExtractedSize);
 				ShowBanner(finished.Concat(active));
 
 				if (!_extracting.Active)
@@ -213,6 +214,7 @@ namespace HLClientUpdater.Multithreading
 		public void Extract(Archive arc)
 		{
 			bool success = false;
+			_extracting.CurBytesProcessed = 0;
 			try
 			{
 				var unpacked = new MemoryStream();
@@ -236,7 +238,6 @@ namespace HLClientUpdater.Multithreading
 						success = false;
 					}
 				}
-				_extracting.BytesExtracted += arc.FilesSize;
 			}
 			catch (Exception ex)
 			{
@@ -245,6 +246,8 @@ namespace HLClientUpdater.Multithreading
 			}
 			finally
 			{
+				_extracting.BytesExtracted += _extracting.CurBytesProcessed;
+				_extracting.CurBytesProcessed = 0;
 				arc.DownloadedData = null;
 				if (arc.DownloadedFile != null)
 					try { File.Delete(arc.DownloadedFile); } catch (Exception) { }
