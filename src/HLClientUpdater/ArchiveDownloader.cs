@@ -188,7 +188,24 @@ namespace HLClientUpdater
                 return;
             }
 
-            var numRead = _dlStream.EndRead(res);
+            int numRead;
+            try
+            {
+                numRead = _dlStream.EndRead(res);
+            }
+            catch (Exception)
+            {
+                // A dropped or timed-out connection fails this mirror; the rest is asked of the
+                // next one.
+                Reports.Add(new HostingQualityReport(_hostList.GetCurrentPkgHosting().Name, -1));
+                _dlStream.Close();
+                _dlResponse.Close();
+                Log("Failed to read data from hosting {0}.", _hostList.GetCurrentPkgHosting().Name);
+
+                _hostList.GetNextPkgHosting();
+                DownloadNextPart();
+                return;
+            }
             if (numRead > 0)
             {
                 // _downloadPos counts bytes of the current request only; DownloadNextPart resets
@@ -201,7 +218,7 @@ namespace HLClientUpdater
                 // KiB reads.
                 if (_downloadPos < _lastRequestedSize)
                 {
-                    _dlStream.BeginRead(_dlBuffer, 0, _dlBuffer.Length, new AsyncCallback(CB_OnReceiveData), this);
+                    WatchTimeout(_httpRequest, _dlStream.ReadTimeout, _dlStream.BeginRead(_dlBuffer, 0, _dlBuffer.Length, new AsyncCallback(CB_OnReceiveData), this));
                 }
                 else
                 {
@@ -274,6 +291,7 @@ namespace HLClientUpdater
         {
             if (Terminating)
             {
+                try { _httpRequest.EndGetResponse(res).Close(); } catch (Exception) { }
                 Log("got 'Terminating' flag, exiting.");
                 Completed = true;
                 FreeResources();
@@ -299,10 +317,12 @@ namespace HLClientUpdater
                 if (_dlResponse == null)
                     throw new Exception("Failed to get response from host");
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 if (_dlResponse != null)
                     _dlResponse.Close();
+                else if ((e is WebException) && (((WebException)e).Response != null))
+                    ((WebException)e).Response.Close();
                 Reports.Add(new HostingQualityReport(_hostList.GetCurrentPkgHosting().Name, -1));
                 Log("Failed to request data from hosting {0}..", _hostList.GetCurrentPkgHosting().Name);
                 
@@ -336,7 +356,7 @@ namespace HLClientUpdater
             }
 
             // The first read is started here; the rest come from OnRecvData.
-            _dlStream.BeginRead(_dlBuffer, 0, _dlBuffer.Length, new AsyncCallback(CB_OnReceiveData), this);
+            WatchTimeout(_httpRequest, _dlStream.ReadTimeout, _dlStream.BeginRead(_dlBuffer, 0, _dlBuffer.Length, new AsyncCallback(CB_OnReceiveData), this));
         }
 
         public static void CB_OnReceiveResponse(IAsyncResult res)
@@ -396,7 +416,7 @@ namespace HLClientUpdater
                     _lastRequestedSize = blkEnd - curPos + 1;
                     // The request is capped at the end of the archive, because a block may run on
                     // past it into other data.
-                    UInt64 limitSize = _archive.End - _archive.Start + 1 - _downloadPos;
+                    UInt64 limitSize = _archive.End - _archive.Start + 1 - (UInt64)_outStream.Position;
                     if (_lastRequestedSize > limitSize)
                         _lastRequestedSize = limitSize;
                     
@@ -429,13 +449,14 @@ namespace HLClientUpdater
                     // Casting to int limits offsets inside a block to 2 GiB.
                     _httpRequest.AddRange((int)(curPos - blk.Start), (int)(curPos + _lastRequestedSize - blk.Start-1));
                     // The 4 second timeout applies to getting the response, and ReadTimeout does
-                    // the same for each read.
+                    // the same for each read; the calls are asynchronous, so WatchTimeout enforces
+                    // both.
                     _httpRequest.Timeout = 4000;
                     _httpRequest.UserAgent = "Mozilla/5.0 (Windows; U; Windows NT 5.1; ru; rv:1.9.1) Gecko/20090624 Firefox/3.5";
 
                     Log("Requesting Data from hosting '{0}'", hs.Name);
                     _startDlTime = DateTime.Now;
-                    _httpRequest.BeginGetResponse(new AsyncCallback(CB_OnReceiveResponse), this);
+                    WatchTimeout(_httpRequest, _httpRequest.Timeout, _httpRequest.BeginGetResponse(new AsyncCallback(CB_OnReceiveResponse), this));
 
                     return;
                 }
@@ -469,6 +490,17 @@ namespace HLClientUpdater
                 Completed = true;
             }
 
+        }
+
+        /// <summary>
+        /// Aborts the request when the call has not completed in time; its callback then fails and
+        /// moves to the next mirror. The request and timeout are taken before the call starts,
+        /// since a call that completes at once may already have moved on.
+        /// </summary>
+        private static void WatchTimeout(HttpWebRequest request, int timeout, IAsyncResult res)
+        {
+            System.Threading.ThreadPool.RegisterWaitForSingleObject(res.AsyncWaitHandle,
+                (state, timedOut) => { if (timedOut) request.Abort(); }, null, timeout, true);
         }
 
         /// <summary>

@@ -66,12 +66,13 @@ public class HostingGroup
 	}
 
 	/// <summary>
-	/// The list is new, but it holds the same Hosting instances as src.
+	/// The list holds copies of src's hostings, so changing their package data leaves src as it
+	/// was.
 	/// </summary>
 	public HostingGroup(HostingGroup src)
 	{
-		this.Hostings = new List<Hosting>(src.Hostings);
-		this.TotalRandomFactor = src.TotalRandomFactor;
+		this.Hostings = new List<Hosting>();
+		CopyPkgDataFrom(src);
 	}
 
 	public HostingGroup()

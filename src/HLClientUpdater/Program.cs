@@ -130,7 +130,9 @@ namespace HLClientUpdater
       {
         GamePid = Convert.ToInt32(CmdLineParser.GetParamValue("-gamepid"));
 
-        GameProc = Process.GetProcessById(GamePid);
+        // A game that has already exited leaves GameProc null: there is nothing to wait for.
+        try { GameProc = Process.GetProcessById(GamePid); }
+        catch (Exception) { }
       }
 
       ParseWaitFor();

@@ -2,7 +2,8 @@
 // 127.0.0.1 serving a data folder, with byte ranges, and answering geoip/geoip.php with the
 // request's address and a country from a setting. The mirrors' data lies under mirror/ and is
 // served as mirror1/... and mirror2/..., one per sample hosting; --down and --badlength make a
-// mirror refuse or send a wrong length, and --delay makes the mirrors answer late.
+// mirror refuse or send a wrong length, --stall makes one stop halfway through its data for
+// StallTime, and --delay makes the mirrors answer late.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +21,8 @@ namespace UpdateServer
         public string Country = "RU";
         public HashSet<string> DownMirrors = new HashSet<string>();
         public HashSet<string> BadLengthMirrors = new HashSet<string>();
+        public HashSet<string> StalledMirrors = new HashSet<string>();
+        public int StallTime = 120000;
         public int MirrorDelay;
 
         private HttpListener _listener;
@@ -102,6 +105,15 @@ namespace UpdateServer
                 }
                 if (mirror != null && BadLengthMirrors.Contains(mirror) && to > from)
                     to--;
+                if (mirror != null && StalledMirrors.Contains(mirror))
+                {
+                    resp.StatusCode = status;
+                    resp.ContentLength64 = to - from + 1;
+                    resp.OutputStream.Write(data, (int)from, (int)(to - from + 1) / 2);
+                    resp.OutputStream.Flush();
+                    System.Threading.Tasks.Task.Delay(StallTime).ContinueWith(t => resp.Abort());
+                    return;
+                }
                 Send(resp, status, data, (int)from, (int)(to - from + 1));
             }
             catch (Exception)
@@ -134,6 +146,7 @@ namespace UpdateServer
                     case "--country": server.Country = args[i + 1]; break;
                     case "--down": server.DownMirrors.Add(args[i + 1]); break;
                     case "--badlength": server.BadLengthMirrors.Add(args[i + 1]); break;
+                    case "--stall": server.StalledMirrors.Add(args[i + 1]); break;
                     case "--delay": server.MirrorDelay = int.Parse(args[i + 1]); break;
                     case "--updater": sample.NewerUpdater = args[i + 1] == "newer"; break;
                 }

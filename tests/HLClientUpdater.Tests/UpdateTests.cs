@@ -88,7 +88,7 @@ namespace HLClientUpdater.Tests
         [Fact]
         public void DownloadMovesToTheOtherHostingAndFailsWhenNoneServes()
         {
-            foreach (var broken in new[] { _fx.Server.DownMirrors, _fx.Server.BadLengthMirrors })
+            foreach (var broken in new[] { _fx.Server.DownMirrors, _fx.Server.BadLengthMirrors, _fx.Server.StalledMirrors })
             {
                 string game = ServerFixture.MakeGame();
                 var status = Stages.Prepare(game, false, false, "hl1_engine", "hl1_multiplayer");
@@ -122,6 +122,35 @@ namespace HLClientUpdater.Tests
             }
             Assert.StartsWith("Unable to download archive", task.ErrReport.ErrorMessage);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(game2, "valve", "gfx.wad")));
+        }
+
+        [Fact]
+        public void DownloadAsksEachBlockOnlyForTheArchivesPart()
+        {
+            // Three blocks of 10 bytes; the archive is the first 25 bytes of the package.
+            byte[] package = Enumerable.Range(0, 30).Select(i => (byte)i).ToArray();
+            var pkgHosting = new PkgHosting { Name = "three" };
+            for (int i = 0; i < 3; i++)
+            {
+                string name = "three-" + Guid.NewGuid().ToString("N") + ".dat";
+                File.WriteAllBytes(Path.Combine(_fx.DataDir, "mirror", name), package.Skip(i * 10).Take(10).ToArray());
+                pkgHosting.Blocks.Add(new Block { Start = (ulong)i * 10, Size = 10, Url = "http://127.0.0.1:" + UpdateServer.Server.DefaultPort + "/mirror1/" + name });
+            }
+            var hosts = new HostingCollection();
+            hosts.RandomHostings.AddHosting(new Hosting { Name = "three" }, 1, null);
+            hosts.AddPackageHosting(pkgHosting);
+            var arc = new Archive { Start = 0, End = 24 };
+            var completed = new System.Collections.Generic.LinkedList<Archive>();
+            var errors = new System.Collections.Generic.LinkedList<string>();
+
+            var dl = new ArchiveDownloader(arc, hosts, completed, errors, null, "three", new HostingGroup());
+            Assert.True(dl.StartDownload());
+            for (int i = 0; i < 200 && !dl.Completed; i++)
+                Thread.Sleep(50);
+
+            Assert.Empty(errors);
+            Assert.Same(arc, completed.Single());
+            Assert.Equal(package.Take(25), arc.DownloadedData);
         }
 
         [Fact]

@@ -49,12 +49,18 @@ namespace HLClientUpdater.Http
             int total = 0;
             int read;
             // One Read may return fewer bytes than asked, so reading repeats until the buffer is
-            // full or the stream ends.
-            while (total < bytes.Length && (read = respStream.Read(bytes, total, bytes.Length - total)) > 0)
-                total += read;
-            response.Close();
+            // full or the stream ends; a body shorter than its announced length gives null.
+            try
+            {
+                while (total < bytes.Length && (read = respStream.Read(bytes, total, bytes.Length - total)) > 0)
+                    total += read;
+            }
+            finally
+            {
+                response.Close();
+            }
 
-            return bytes;
+            return (total == bytes.Length) ? bytes : null;
         }
 
         /// <summary>

@@ -161,7 +161,9 @@ namespace HLClientUpdater.Multithreading
 					return false;
 			}
 
-			int dataLen = stream.Read(readed, 0, 32);
+			int dataLen = 0, n;
+			while ((dataLen < 32) && ((n = stream.Read(readed, dataLen, 32 - dataLen)) > 0))
+				dataLen += n;
 			stream.Close();
 			if (updStatus.HeadMirror == null)
 				resp.Close();
@@ -204,21 +206,26 @@ namespace HLClientUpdater.Multithreading
 				if (ProgressChanged != null)
 					ProgressChanged(this, new ProgressChangedEventArgs(1, new ProgressData(LCore.GetString("INIT: DOWNLOADING UPDATER"), 0, dataLength, 0)));
 			byte[] buff = new byte[2048];
-			dataLen = stream.Read(buff, 0, 2048);
-			
-			while (dataLen > 0)
+			try
 			{
-				updFileStream.Write(buff, 0, dataLen);
 				dataLen = stream.Read(buff, 0, 2048);
-				if (dataLength > 0)
-					if (ProgressChanged != null)
-						ProgressChanged(this, new ProgressChangedEventArgs(1, new ProgressData(null, 0, dataLength, (int)updFileStream.Position)));
-			}
 
-			updFileStream.Close();
-			stream.Close();
-			if (updStatus.HeadMirror == null)
-				resp.Close();
+				while (dataLen > 0)
+				{
+					updFileStream.Write(buff, 0, dataLen);
+					dataLen = stream.Read(buff, 0, 2048);
+					if (dataLength > 0)
+						if (ProgressChanged != null)
+							ProgressChanged(this, new ProgressChangedEventArgs(1, new ProgressData(null, 0, dataLength, (int)updFileStream.Position)));
+				}
+			}
+			finally
+			{
+				updFileStream.Close();
+				stream.Close();
+				if (updStatus.HeadMirror == null)
+					resp.Close();
+			}
 
 			SelfUpdateNeeded = true;
 			return true;

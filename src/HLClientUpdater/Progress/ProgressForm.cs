@@ -472,7 +472,7 @@ namespace HLClientUpdater.Progress
                 pb.Value = _current;
                 int bdelta = _end - _start;
                 if (bdelta != 0)
-                    lblPercentage.Text = Convert.ToString((_current)*100/bdelta)+"%";
+                    lblPercentage.Text = Convert.ToString((_current - _start)*100/bdelta)+"%";
                 else lblPercentage.Text = "";
             }
             Update();

@@ -54,7 +54,7 @@ namespace HLClientUpdater.Translation
         private static void Init()
         {
             // tNodes marks the scan as done; it is assigned before the scan, so the scan runs at
-            // most once, even if it threw.
+            // most once, unless it found no English translation.
             if (tNodes != null)
             {
                 return;
@@ -121,6 +121,7 @@ namespace HLClientUpdater.Translation
             }
             if (NativeNode == null)
             {
+                tNodes = null;
                 throw new Exception("LocalizationCore: Unable to find native(english) translation library");
             }
         }

@@ -141,7 +141,7 @@ namespace UpdaterClassLibrary.Extensions
       dataLength = brHdrBytes.ReadInt64();
       brHdrBytes.Close();
 
-      if (contentsLength + dataLength < inStream.Length - inStream.Position)
+      if (contentsLength + dataLength > inStream.Length - inStream.Position)
         throw new Exception("Container stream has invalid size");
 
       byte[] bContents = br.ReadBytes((int)contentsLength);

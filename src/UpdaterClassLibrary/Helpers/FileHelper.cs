@@ -19,7 +19,7 @@ namespace UpdaterClassLibrary.Helpers
         {
             _buf = Buffer;
             _cPos = 0;
-            _endPos = _buf.Length - 1;
+            _endPos = _buf.Length;
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace UpdaterClassLibrary.Helpers
             if (_buf != null)
             {
                 _cPos = 0;
-                _endPos = _buf.Length - 1;
+                _endPos = _buf.Length;
             }
         }
 
@@ -185,7 +185,8 @@ namespace UpdaterClassLibrary.Helpers
         }
 
         /// <summary>
-        /// Reduces the path to a root for the disk query. Returns 0 when no root can be formed or
+        /// Reduces the path to a root for the disk query, and gives the bytes free to this user.
+        /// Returns 0 when no root can be formed or
         /// the query fails, the same as a full disk.
         /// </summary>
         public static ulong GetFreeSpace(string sPath)
@@ -218,7 +219,7 @@ namespace UpdaterClassLibrary.Helpers
             if (!Kernel32Helper.GetDiskFreeSpaceEx(sDir, out free, out total, out totalFree))
                 return 0;
 
-            return totalFree;
+            return free;
         }
 
     };

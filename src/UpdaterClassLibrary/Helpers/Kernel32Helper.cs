@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace UpdaterClassLibrary.Helpers
 {
@@ -25,7 +26,7 @@ namespace UpdaterClassLibrary.Helpers
             string lpAppName,
             string lpKeyName,
             string lpDefault,
-            string lpReturnString,
+            StringBuilder lpReturnString,
             Int32 nSize,
             string lpFilename);
 

@@ -15,13 +15,15 @@ namespace UpdaterClassLibrary.Streaming
 			long blocksCount = streamSize / (long)1024;
 			int restCount = (int)(streamSize - 1024 * blocksCount);
 			byte[] buffer = new byte[BLOCK_SIZE];
+			int got, read;
+			// A Read may return fewer bytes than asked, so each block is read until it is full.
 			for (int x = 0; x < blocksCount; x++)
 			{
-				inStream.Read(buffer, 0, BLOCK_SIZE);
-				outStream.Write(buffer, 0, BLOCK_SIZE);
+				for (got = 0; (got < BLOCK_SIZE) && ((read = inStream.Read(buffer, got, BLOCK_SIZE - got)) > 0); got += read) { }
+				outStream.Write(buffer, 0, got);
 			}
-			inStream.Read(buffer, 0, restCount);
-			outStream.Write(buffer, 0, restCount);
+			for (got = 0; (got < restCount) && ((read = inStream.Read(buffer, got, restCount - got)) > 0); got += read) { }
+			outStream.Write(buffer, 0, got);
 		}
 	}
 }

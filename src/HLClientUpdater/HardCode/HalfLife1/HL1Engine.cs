@@ -19,7 +19,9 @@ namespace HLClientUpdater.HardCode.HalfLife1
       if (!File.Exists(GameDir+"\\config\\rev_Serverbrowser.vdf"))
       {
         Servers = ServerBrowser.LoadServers(GameDir, GameType.game_GoldSrc, true);
-        if (Servers != null) ServerBrowser.SaveServers(GameDir, GameType.game_GoldSrc, Servers);
+        //  An old list that can't be read is kept, not deleted
+        if (Servers == null) return;
+        ServerBrowser.SaveServers(GameDir, GameType.game_GoldSrc, Servers);
 
         Servers = null;
       }

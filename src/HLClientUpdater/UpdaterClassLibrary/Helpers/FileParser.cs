@@ -14,7 +14,7 @@ namespace HLClientUpdater.UpdaterClassLibrary.Helpers
         {
             _buf = Buffer;
             _cPos = 0;
-            _endPos = _buf.Length - 1;
+            _endPos = _buf.Length;
         }
 
         public FileParser(string FileName)
@@ -23,7 +23,7 @@ namespace HLClientUpdater.UpdaterClassLibrary.Helpers
             if (_buf != null)
             {
                 _cPos = 0;
-                _endPos = _buf.Length - 1;
+                _endPos = _buf.Length;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace HLClientUpdater.UpdaterClassLibrary.Helpers
 {
@@ -19,7 +20,7 @@ namespace HLClientUpdater.UpdaterClassLibrary.Helpers
                        ExactSpelling = true, SetLastError = true,
                        CharSet = CharSet.Unicode)]
         public static extern int GetPrivateProfileString(string lpAppName,
-            string lpKeyName, string lpDefault, string lpReturnString,
+            string lpKeyName, string lpDefault, StringBuilder lpReturnString,
             int nSize, string lpFilename);
 
         [DllImport("KERNEL32.DLL", EntryPoint = "WritePrivateProfileStringW",

@@ -30,7 +30,10 @@ namespace UpdaterClassLibrary.Updates.CustomActions
 
             Stream rdr = response.GetResponseStream();
             if (rdr == null)
+            {
+                response.Close();
                 return;
+            }
             string filename = updStat.GamePath + "\\" + LocalPath;
             // LocalPath may contain .. segments; the target is dropped unless its full path stays
             // under GamePath.
@@ -41,22 +44,29 @@ namespace UpdaterClassLibrary.Updates.CustomActions
                 return;
             }
             string dir = Path.GetDirectoryName(filename);
-            // Creates any missing subfolders of LocalPath.
-            Directory.CreateDirectory(dir);
             FileStream fsOutFile = null;
             try
             {
+                // Creates any missing subfolders of LocalPath.
+                Directory.CreateDirectory(dir);
                 fsOutFile = new FileStream(filename, FileMode.Create, FileAccess.Write);
 
                 StreamHelper.CopyStream(rdr, fsOutFile);
             }
             catch (Exception)
             {
-                return;
+                // A partly written file is removed, and the failure reaches the update.
+                if (fsOutFile != null)
+                {
+                    fsOutFile.Close();
+                    File.Delete(filename);
+                }
+                throw;
             }
             finally
             {
                 rdr.Close();
+                response.Close();
                 if (fsOutFile != null)
                     fsOutFile.Close();
             }

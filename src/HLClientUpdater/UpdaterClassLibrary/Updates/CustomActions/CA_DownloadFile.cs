@@ -22,26 +22,35 @@ namespace HLClientUpdater.UpdaterClassLibrary.Updates.CustomActions
                 return;
             
             WebResponse response;
-            if (null == (response = HLClientUpdater.Http.HttpGetFile.GetWebResponse(Uri.EscapeDataString(RemoteURL), false)))
+            if (null == (response = HLClientUpdater.Http.HttpGetFile.GetWebResponse(Uri.EscapeUriString(RemoteURL), false)))
                 return;
             Stream stream;
             if (null == (stream = response.GetResponseStream()))
+            {
+                response.Close();
                 return;
+            }
             string DirPath = Path.GetDirectoryName(FilePath);
-            Directory.CreateDirectory(DirPath);
             FileStream fsStream = null;
             try
             {
+                Directory.CreateDirectory(DirPath);
                 fsStream = new FileStream(FilePath, FileMode.Create, FileAccess.Write);
                 HLPackCreator.UpdaterClassLibrary.Helpers.StreamHelper.CopyStream(stream, fsStream);
             }
             catch (Exception)
             {
-                return;
+                if (fsStream != null)
+                {
+                    fsStream.Close();
+                    File.Delete(FilePath);
+                }
+                throw;
             }
             finally
             {
                 stream.Close();
+                response.Close();
                 if (fsStream != null)
                     fsStream.Close();
             }
