@@ -70,6 +70,25 @@ namespace HLClientUpdater.Tests
             }
         }
 
+        [Fact]
+        public void GamePidOfAGameThatHasAlreadyExitedIsNotWaitedFor()
+        {
+            var game = System.Diagnostics.Process.Start("true");
+            game.WaitForExit();
+            var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" -noselfupdate -gamepid " + game.Id)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = ServerFixture.NewGameDir()
+            };
+            using (var updater = System.Diagnostics.Process.Start(start))
+            {
+                bool exited = updater.WaitForExit(3000);
+                if (!exited)
+                    updater.Kill();
+                Assert.False(exited);
+            }
+        }
+
         /// <summary>
         /// -autoupdate takes the packs present in the game folder and asks only when the
         /// preparation finds files to update.

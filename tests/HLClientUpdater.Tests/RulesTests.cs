@@ -71,6 +71,7 @@ namespace HLClientUpdater.Tests
             var global = new HostingCollection();
             global.IpMatchedHostings.AddHosting(Host("a"), 1, null);
             global.RandomHostings.AddHosting(Host("b"), 1, null);
+            global.AddPackageHosting(new PkgHosting { Name = "a" });
 
             var forPackage = new HostingCollection(global);
             forPackage.AddPackageHosting(new PkgHosting { Name = "b" });
@@ -79,6 +80,7 @@ namespace HLClientUpdater.Tests
             Assert.Null(forPackage.GetHostingByName("a"));
             Assert.Equal("b", forPackage.GetCurrentPkgHosting().Name);
             Assert.NotNull(global.GetHostingByName("a"));
+            Assert.NotNull(global.GetHostingByName("a").PackageHostingData);
         }
 
         [Fact]
@@ -151,9 +153,39 @@ namespace HLClientUpdater.Tests
             Assert.Equal(10, container.GetFileLength("sub" + Path.DirectorySeparatorChar + "inner.txt"));
             Assert.Null(container.GetFileStream("missing"));
 
+            // Bytes that follow the container in its stream are left unread.
+            var followed = new MemoryStream();
+            written.WriteTo(followed);
+            followed.Write(new byte[] { 1, 2, 3 }, 0, 3);
+            followed.Position = 0;
+            Assert.Equal("top", new StreamReader(new SimpleContainer(followed).GetFileStream("top.txt")).ReadToEnd());
+
             byte[] bytes = written.ToArray();
             bytes[0] ^= 1;
             Assert.Throws<Exception>(() => new SimpleContainer(new MemoryStream(bytes)));
+        }
+
+        /// <summary>
+        /// A stream that gives at most 100 bytes a Read, as a network stream may.
+        /// </summary>
+        class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                return base.Read(buffer, offset, Math.Min(count, 100));
+            }
+        }
+
+        [Fact]
+        public void StreamWriteToCopiesAStreamThatGivesShortReads()
+        {
+            byte[] data = new byte[2500];
+            new Random(1).NextBytes(data);
+            var output = new MemoryStream();
+            UpdaterClassLibrary.Streaming.StreamExtention.WriteTo(new TrickleStream(data), output);
+            Assert.Equal(data, output.ToArray());
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Threading;
 using HLClientUpdater.Multithreading;
 using UpdaterClassLibrary.Helpers;
 using UpdaterClassLibrary.Updates;
+using UpdaterClassLibrary.Updates.CustomActions;
 using Xunit;
 
 namespace HLClientUpdater.Tests
@@ -151,6 +152,51 @@ namespace HLClientUpdater.Tests
             Assert.Empty(errors);
             Assert.Same(arc, completed.Single());
             Assert.Equal(package.Take(25), arc.DownloadedData);
+        }
+
+        [Fact]
+        public void DownloadsThatBreakOffGiveNoPartOfTheFile()
+        {
+            File.WriteAllBytes(Path.Combine(_fx.DataDir, "mirror", "action.bin"), new byte[100000]);
+            string url = "http://127.0.0.1:" + UpdateServer.Server.DefaultPort + "/mirror1/action.bin";
+
+            // The action's file lies on a full disk.
+            string game = ServerFixture.NewGameDir();
+            Directory.CreateDirectory(Path.Combine(game, "x"));
+            System.Diagnostics.Process.Start("ln", "-s /dev/full " + Path.Combine(game, "x", "action.bin")).WaitForExit();
+            var action = new CA_DownloadFile { RemoteURL = url, LocalPath = @"x\action.bin" };
+            Assert.ThrowsAny<IOException>(() => action.Execute(new UpdateStatus { GamePath = game }, CA_ExecutingEvent.PostUpdate));
+            Assert.False(File.Exists(Path.Combine(game, "x", "action.bin")));
+
+            // The server stops sending halfway.
+            _fx.Server.StalledMirrors.Add("mirror1");
+            _fx.Server.StallTime = 300;
+            try
+            {
+                Assert.Null(Http.HttpGetFile.GetContentsInBuffer(url));
+            }
+            finally
+            {
+                _fx.Server.StalledMirrors.Clear();
+                _fx.Server.StallTime = 120000;
+            }
+        }
+
+        [Fact]
+        public void OldServerListMovesOnlyWhenItCanBeRead()
+        {
+            // The list ends at its closing brace, with no line break.
+            string game = ServerFixture.NewGameDir();
+            ServerFixture.Put(game, @"config\serverbrowser.vdf", System.Text.Encoding.ASCII.GetBytes(
+                "\"filters\"\n{\n\t\"favorites\"\n\t{\n\t\t\"0\"\n\t\t{\n\t\t\t\"name\"\t\"Old Server\"\n\t\t}\n\t}\n}"));
+            HardCode.HardcodeManager.PostUpdate("hl1_engine", game);
+            Assert.Contains("\"Old Server\"", File.ReadAllText(Path.Combine(game, "config", "rev_Serverbrowser.vdf")));
+            Assert.False(File.Exists(Path.Combine(game, "config", "serverbrowser.vdf")));
+
+            string broken = ServerFixture.NewGameDir();
+            ServerFixture.Put(broken, @"config\serverbrowser.vdf", System.Text.Encoding.ASCII.GetBytes("\"filters\"\n{\n\t\"favorites\"\n"));
+            HardCode.HardcodeManager.PostUpdate("hl1_engine", broken);
+            Assert.True(File.Exists(Path.Combine(broken, "config", "serverbrowser.vdf")));
         }
 
         [Fact]

@@ -58,7 +58,7 @@ namespace UpdaterClassLibrary.Updates.CustomActions
                 // A partly written file is removed, and the failure reaches the update.
                 if (fsOutFile != null)
                 {
-                    fsOutFile.Close();
+                    try { fsOutFile.Close(); } catch (Exception) { }
                     File.Delete(filename);
                 }
                 throw;

@@ -42,7 +42,7 @@ namespace HLClientUpdater.UpdaterClassLibrary.Updates.CustomActions
             {
                 if (fsStream != null)
                 {
-                    fsStream.Close();
+                    try { fsStream.Close(); } catch (Exception) { }
                     File.Delete(FilePath);
                 }
                 throw;
