@@ -136,6 +136,14 @@ namespace HLClientUpdater.Tests
             foreach (byte[] data in new[] { plain, lzmaCs.ToArray(), lzmaC.ToArray() })
                 Assert.Equal("a.pack", PackList.Load(new MemoryStream(data)).PackFiles[0].PackFileName);
             Assert.ThrowsAny<Exception>(() => PackList.Load(new MemoryStream(new byte[] { 7, 1, 2 })));
+
+            // A hosting list read from a file knows the ad types too.
+            string file = Path.Combine(ServerFixture.NewGameDir(), "a.hostingList");
+            var hostings = new HostingList { Name = "a" };
+            hostings.Hostings.Add(new Hosting { Name = "m" });
+            hostings.Hostings[0].Ads.Add(new Ad_UpdatingBanner { AdIdent = "banner" });
+            hostings.Save(file, new[] { typeof(Ad_UpdatingBanner) });
+            Assert.IsType<Ad_UpdatingBanner>(HostingList.Load(file).Hostings[0].Ads[0]);
         }
 
         [Fact]
