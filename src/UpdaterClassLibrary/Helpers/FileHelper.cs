@@ -186,8 +186,7 @@ namespace UpdaterClassLibrary.Helpers
 
         /// <summary>
         /// Reduces the path to a root for the disk query, and gives the bytes free to this user.
-        /// Returns 0 when no root can be formed or
-        /// the query fails, the same as a full disk.
+        /// Returns 0 when no root can be formed or the query fails, the same as a full disk.
         /// </summary>
         public static ulong GetFreeSpace(string sPath)
         {
