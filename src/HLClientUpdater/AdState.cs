@@ -11,8 +11,3 @@ namespace HLClientUpdater
         Invisible
     }
 }
-
-namespace HLClientUpdater.Progress
-{
-    public delegate void AddLogEventHandler(string text);
-}

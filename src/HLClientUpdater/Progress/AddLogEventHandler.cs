@@ -1,0 +1,4 @@
+namespace HLClientUpdater.Progress
+{
+    public delegate void AddLogEventHandler(string text);
+}
