@@ -224,8 +224,7 @@ namespace HLClientUpdater
                 {
                     //produce report
                     TimeSpan dlTime = DateTime.Now - _startDlTime;
-                    // A tick is 100 ns, so 10000 ticks make one millisecond.
-                    int totalTimeMS = (int)(dlTime.Ticks / 10000);
+                    int totalTimeMS = (int)(dlTime.Ticks / TimeSpan.TicksPerMillisecond);
                     // The floor of 1 ms keeps the division below from dividing by zero on very
                     // fast transfers.
                     if (totalTimeMS < 1) totalTimeMS = 1;

@@ -52,29 +52,29 @@ namespace HLClientUpdater.HardCode
 
                 // Each of these names must be unique on the type, because an overload makes
                 // GetMethod throw. A type missing any one of them is ignored.
-                MethodInfo method1 = type.GetMethod("CheckIsPresent");
-                if ((method1 == null))
+                MethodInfo checkIsPresent = type.GetMethod("CheckIsPresent");
+                if (checkIsPresent == null)
                 {
                     continue;
                 }
 
-                MethodInfo method2 = type.GetMethod("PostUpdate");
-                if ((method2 == null))
+                MethodInfo postUpdate = type.GetMethod("PostUpdate");
+                if (postUpdate == null)
                 {
                     continue;
                 }
 
-                MethodInfo method3 = type.GetMethod("GetPackName");
-                if ((method3 == null))
+                MethodInfo getPackName = type.GetMethod("GetPackName");
+                if (getPackName == null)
                 {
                     continue;
                 }
 
                 // Invoked with no target and no arguments, so GetPackName must be static and
                 // parameterless.
-                string packName = method3.Invoke(null, new object[] { }) as string;
+                string packName = getPackName.Invoke(null, new object[] { }) as string;
 
-                var hardCodeNode = new HardcodeNode(method1, method2, packName);
+                var hardCodeNode = new HardcodeNode(checkIsPresent, postUpdate, packName);
                 HardCodes.Add(hardCodeNode);
             }
         }

@@ -279,13 +279,13 @@ namespace HLClientUpdater.Multithreading
 
 			updStatus._packs.Clear();
 			headResponse = HttpGetFile.GetWebResponse(ServerUrl + "_current.packCollection", false);
-			PackCollection hstCol = null;
+			PackCollection packCol = null;
 			if (headResponse != null)
 			{
 				headStream = headResponse.GetResponseStream();
 				try
 				{
-					hstCol = PackCollection.Load(headStream);
+					packCol = PackCollection.Load(headStream);
 				}
 				catch (Exception)
 				{				
@@ -294,13 +294,13 @@ namespace HLClientUpdater.Multithreading
 				headStream.Close();
 				headResponse.Close();
 			}
-			if (hstCol == null)
-				hstCol = new PackCollection();
+			if (packCol == null)
+				packCol = new PackCollection();
 
 			//LOAD
 			foreach (PackFile packFile in updStatus._packList.PackFiles)
 			{
-				Pack pk = hstCol.Packs.Find(x => (x.InternalName == packFile.PackName) && (x.Version == packFile.PackVersion));
+				Pack pk = packCol.Packs.Find(x => (x.InternalName == packFile.PackName) && (x.Version == packFile.PackVersion));
 				if (pk == null)
 				{
 					pk = LoadPack(ServerUrl, packFile.PackFileName);
@@ -477,22 +477,22 @@ namespace HLClientUpdater.Multithreading
 			if (stream == null)
 				return false;
 
-			PackCollection hstCol = null;
+			PackCollection packCol = null;
 			try
 			{
-				hstCol = PackCollection.Load(stream);
+				packCol = PackCollection.Load(stream);
 			}
 			catch (Exception)
 			{				
 			}
 
-			if (hstCol == null)
-				hstCol = new PackCollection();
+			if (packCol == null)
+				packCol = new PackCollection();
 
 			//LOAD
 			foreach (PackFile packFile in updStatus._packList.PackFiles)
 			{
-				Pack pk = hstCol.Packs.Find(x => (x.InternalName == packFile.PackName) && (x.Version == packFile.PackVersion));
+				Pack pk = packCol.Packs.Find(x => (x.InternalName == packFile.PackName) && (x.Version == packFile.PackVersion));
 				if (pk == null)
 				{
 					stream = updStatus.HeadMirror.GetFileStream(@"packs\" + packFile.PackFileName);

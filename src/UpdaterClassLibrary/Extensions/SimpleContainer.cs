@@ -75,11 +75,9 @@ namespace UpdaterClassLibrary.Extensions
       string[] Files = Directory.GetFiles(ScanDir);
       foreach (string s in Files)
       {
-        string FullName = s;
-
         FileNode fn = new FileNode();
         fn.Name = ScanDir.Remove(0, StartRemLen) + Path.GetFileName(s);
-        FileStream fs = new FileStream(FullName, FileMode.Open, FileAccess.Read);
+        FileStream fs = new FileStream(s, FileMode.Open, FileAccess.Read);
         fn.Len = fs.Length;
         fn.Pos = wContent.Position;
         StreamHelper.CopyStream(fs, wContent);

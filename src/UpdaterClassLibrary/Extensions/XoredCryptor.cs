@@ -17,7 +17,7 @@ namespace UpdaterClassLibrary.Extensions
     {
       for (int bufPos = 0; bufPos < Buf.Length; bufPos++)
       {
-        Buf[bufPos] = (byte)((byte)(Buf[bufPos] ^ Hash[_hashPos]) +_prev);
+        Buf[bufPos] = (byte)((Buf[bufPos] ^ Hash[_hashPos]) +_prev);
         if ((++_hashPos) >= Hash.Length) _hashPos = 0;
         _prev = Buf[bufPos];
       }
@@ -29,7 +29,7 @@ namespace UpdaterClassLibrary.Extensions
       for (int bufPos = 0; bufPos < Buf.Length; bufPos++)
       {
         byte cur = Buf[bufPos];
-        Buf[bufPos] = (byte)((byte)(Buf[bufPos] - _prev) ^ Hash[_hashPos]);
+        Buf[bufPos] = (byte)((Buf[bufPos] - _prev) ^ Hash[_hashPos]);
         if ((++_hashPos) >= Hash.Length) _hashPos = 0;
         _prev = cur;
       }

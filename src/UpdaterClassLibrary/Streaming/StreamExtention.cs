@@ -11,9 +11,9 @@ namespace UpdaterClassLibrary.Streaming
 		/// </summary>
 		public static void WriteTo(Stream inStream, Stream outStream)
 		{
-			long streamSize = (long)(inStream.Length - inStream.Position);
-			long blocksCount = streamSize / (long)1024;
-			int restCount = (int)(streamSize - 1024 * blocksCount);
+			long streamSize = inStream.Length - inStream.Position;
+			long blocksCount = streamSize / BLOCK_SIZE;
+			int restCount = (int)(streamSize - BLOCK_SIZE * blocksCount);
 			byte[] buffer = new byte[BLOCK_SIZE];
 			int got, read;
 			// A Read may return fewer bytes than asked, so each block is read until it is full.

@@ -34,8 +34,7 @@ namespace UpdaterClassLibrary.Updates
             using (FileStream fs = File.OpenRead(fileName))
             {
                 XmlSerializer ser = new XmlSerializer(typeof(PackageSources));
-                PackageSources Res = (PackageSources)ser.Deserialize(fs);
-                return Res;
+                return (PackageSources)ser.Deserialize(fs);
             }
         }
 

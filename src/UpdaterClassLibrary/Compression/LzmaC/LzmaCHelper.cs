@@ -68,7 +68,6 @@ namespace UpdaterClassLibrary.Compression.LzmaC
         /// </summary>
         public static void LzmaUninit()
         {
-            var x = LzmaHandle; //preventing the warning
             FreeLibrary(LzmaHandle);
 
 
